@@ -56,7 +56,7 @@ while ((line = Console.ReadLine()) is not null && line.Trim() != "quit")
 // One frame at 1280 x 720, scale 1, with the time its handlers take measured into Render.Stats.
 static void Frame(float ms)
 {
-    var frame = new RenderFrameEvent(ms / 1000, 1000 / ms, 1, 1280, 720, Render.Camera);
+    var frame = new RenderFrameEvent(ms / 1000, 1000 / ms, 1, Render.ScreenWidth, Render.ScreenHeight, Render.Camera);
     List<Action<RenderFrameEvent>> handlers = Events.Of<RenderFrameEvent>();
     long start = Stopwatch.GetTimestamp();
     handlers.ForEach(h => h(frame));

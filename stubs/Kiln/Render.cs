@@ -39,7 +39,7 @@ public sealed record RenderCamera
     public double Pitch { get; init; }
     public double Distance { get; } = 4;
     public float FovY { get; } = 70 * float.Pi / 180;
-    public float Aspect { get; } = 1280f / 720;
+    public float Aspect { get; } = (float)Render.ScreenWidth / Render.ScreenHeight;
     public float Near { get; } = 0.1f;
     public float Far { get; } = 2000;
     internal long ChangedAt { get; init; } = Environment.TickCount64;
@@ -61,6 +61,7 @@ public sealed record RenderStats(long Frames, int Handlers, double LastFrameMs, 
 
 public static class Render
 {
+    internal const int ScreenWidth = 1280, ScreenHeight = 720;
     public static bool Available { get; internal set; } = true;
     public static bool CameraAvailable => Available;
     public static bool FieldOfViewIsHorizontal { get; set; }
