@@ -112,7 +112,7 @@ public sealed class RenderSampleMod : Mod
         // ImmutableArray.Remove drops the first element equal to nearest; records compare by
         // value, so an identical earlier pin would be removed instead, which leaves the same
         // visible result.
-        Volatile.Write(ref _waypoints, (state with { Points = state.Points.Remove(nearest) }));
+        Volatile.Write(ref _waypoints, state with { Points = state.Points.Remove(nearest) });
         Hud.Toast(nearest.Name + " removed", default, 2);
     }
 
