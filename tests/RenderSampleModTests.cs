@@ -7,6 +7,7 @@ namespace RenderSample.Tests;
 public class RenderSampleModTests
 {
     private static readonly string Bin = AppContext.BaseDirectory;
+    private static readonly string ModDll = Path.Combine(Bin, "RenderSample.dll");
 
     private static string Host(string mod, bool dedicated, params string[] commands)
     {
@@ -26,7 +27,7 @@ public class RenderSampleModTests
         return output;
     }
 
-    private static string Run(params string[] commands) => Host(Path.Combine(Bin, "RenderSample.dll"), false, commands);
+    private static string Run(params string[] commands) => Host(ModDll, false, commands);
 
     private static int Count(string output, string part) => output.Split('\n').Count(l => l.Contains(part));
 
@@ -37,7 +38,7 @@ public class RenderSampleModTests
         Assert.Contains("log: rendersample: ready (camera found)", output);
         Assert.Equal(1, Count(output, "nothing is bound to"));
 
-        string dedicated = Host(Path.Combine(Bin, "RenderSample.dll"), true, "join", "key Ctrl+J");
+        string dedicated = Host(ModDll, true, "join", "key Ctrl+J");
         Assert.Contains("nothing to do", dedicated);
         Assert.Contains("nothing is bound to Ctrl+J", dedicated);
     }
@@ -130,8 +131,9 @@ public class RenderSampleModTests
     public void Frame_DrawsThePinGlyphWithoutTheImage()
     {
         string folder = Directory.CreateTempSubdirectory().FullName;
-        File.Copy(Path.Combine(Bin, "RenderSample.dll"), Path.Combine(folder, "RenderSample.dll"));
-        string output = Host(Path.Combine(folder, "RenderSample.dll"), false, "join", "move 0 1.6 -10 0", "key Ctrl+J", "move 0 1.6 0 0", "frame");
+        string copy = Path.Combine(folder, "RenderSample.dll");
+        File.Copy(ModDll, copy);
+        string output = Host(copy, false, "join", "move 0 1.6 -10 0", "key Ctrl+J", "move 0 1.6 0 0", "frame");
         Assert.Contains("World.Marker (0.0, 2.5, -10.0) Pin #FFA500FF", output);
         Assert.DoesNotContain("Image", output);
         Directory.Delete(folder, true);
